@@ -44,6 +44,7 @@ public partial class App : Application {
         Directory.CreateDirectory(CarpetaDatos);
 
         Api = new ApiClient(config["ApiUrl"] ?? "http://localhost:5180");
+        GraphService.Instancia = new GraphService(config["Graph:ClientId"], config["Graph:TenantId"]);
 
         // Último recurso: ningún fallo inesperado se queda mudo
         DispatcherUnhandledException += (_, args) => {

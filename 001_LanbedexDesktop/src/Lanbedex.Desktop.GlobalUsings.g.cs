@@ -17,7 +17,3 @@ global using System.Windows.Input;
 global using System.Windows.Media;
 global using System.Windows.Threading;
 global using Lanbedex.Contracts;
-global using Lanbedex.Contracts.Auth;
-global using Lanbedex.Contracts.Catalogos;
-global using Lanbedex.Contracts.Common;
-global using Lanbedex.Contracts.Mensajes;

@@ -200,7 +200,7 @@ public sealed partial class CierreViewModel(ClienteFila cliente, PeriodoFila per
     {
         // The count comes from the last loaded list, so it can lag behind the server if someone
         // else changed cases since the last reload.
-        var siguen = CasosDelPeriodo.Count(c => c.Estado != (byte)EstadoCaso.Cerrado);
+        var siguen = CasosDelPeriodo.Count(c => c.Estado != (byte)Estados.Cerrado);
         var pregunta =
             $"Consolidar el periodo:\n\n" +
             $"· {siguen} casos NO cerrados pasarán automáticamente al periodo siguiente\n" +

@@ -36,7 +36,7 @@ public sealed partial class MainViewModel : ObservableObject
         (c.Solicitante?.Contains(FiltroCasos, StringComparison.OrdinalIgnoreCase) ?? false));
 
     public string NombreUsuario => App.Api.Usuario?.NombreCompleto ?? "";
-    public string RolUsuario => App.Api.Usuario?.Rol == (byte)Rol.Gerente ? "Gerente" : "Analista";
+    public string RolUsuario => App.Api.Usuario?.Rol == (byte)Lanbedex.Contracts.RolUsuario.Gerente ? "Gerente" : "Analista";
 
     // ---------------------------------------------------------------
     // Pestaña Inicio: "qué tengo a mi cargo y qué me toca hoy"
@@ -112,7 +112,7 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand]
     async Task AbrirCasoInicioAsync(InicioCasoFila fila)
     {
-        var win = new Views.CasoWindow(fila.CasoID, readOnly: false)
+        var win = new Views.CasoWindow(fila.CasoID, detenerAlAbrir: false)
             { Owner = System.Windows.Application.Current.MainWindow };
         win.ShowDialog();
         // The Inicio data is reloaded after the dialog closes, so edits made in the case window

@@ -59,7 +59,7 @@ public partial class CasosView : UserControl
         ventana.ShowDialog();
 
         // El caso pudo cambiar de estado: hay que reflejarlo en la grilla.
-        await Vm.RefrescarClientesAsync(mantenerOrden: true);
+        await Vm.RefrescarClientesAsync(conservarPeriodo: true);
     }
 
     private async void NuevoCaso_Click(object sender, RoutedEventArgs e)
@@ -74,7 +74,7 @@ public partial class CasosView : UserControl
         };
         // The list is refreshed only when the dialog reports success, not on cancel.
         if (ventana.ShowDialog() == true)
-            await Vm.RefrescarClientesAsync(mantenerOrden: true);
+            await Vm.RefrescarClientesAsync(conservarPeriodo: true);
     }
 
     // Cierre del periodo seleccionado.

@@ -46,6 +46,6 @@ public partial class EquipoView : UserControl
     private void GrillaCasos_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (GrillaCasos.SelectedItem is not CasoAnalistaFila caso) return;
-        new CasoWindow(caso.CasoID, editable: false) { Owner = Window.GetWindow(this) }.ShowDialog();
+        new CasoWindow(caso.CasoID, detenerAlAbrir: false) { Owner = Window.GetWindow(this) }.ShowDialog();
     }
 }

@@ -37,7 +37,7 @@ public partial class FlotanteWindow : Window
     private void Registrar_Click(object sender, RoutedEventArgs e)
     {
         if (TimerService.Instancia.CasoId is not { } id) return;
-        var w = new CasoWindow(id, editable: true);
+        var w = new CasoWindow(id, detenerAlAbrir: true);
         w.Show();
         w.Activate();
     }
