@@ -426,7 +426,8 @@ app.MapGet("/api/inicio", (HttpContext ctx) =>
                 DiasVencido = (hoy - p.FechaFin).Days, Horas = pf.HorasAnalista + pf.HorasGestion, Estado = (byte)p.Estado,
             };
         }).ToList(),
-        Quietos = db.Casos.Where(c => Abierto(c) && (yo.Rol == (byte)RolUsuario.Gerente || c.AsignadoID == yo.SecUserID) && Quieto(c))
+        Quietos = db.Casos.Where(c => Abierto(c) && (yo.Rol == (byte)RolUsuario.Gerente || c.AsignadoID == yo.SecUserID)
+                && (db.UltimaActividad(c.CasoID) is null || Quieto(c)))
             .Select(db.Detalle).Select(c => new InicioCasoFila
             {
                 CasoID = c.CasoID, Codigo = c.Codigo, Cliente = c.Cliente, Asunto = c.Asunto, Estado = c.Estado,

@@ -234,6 +234,7 @@ public class TrabajosTests(ServidorApi servidor)
         var actual = periodos.Single(p => p.FechaInicio <= hoy && p.FechaFin >= hoy).PeriodoID;
         var id = await NuevoCasoAsync(api, cli, sis, actual);
         await Actividad(api, id, 2);
+        var sinTocar = await NuevoCasoAsync(api, cli, sis, actual, "Sin tocar");
         var yo = api.Usuario!.SecUserID;
 
         var carga = (await api.CargaEquipoAsync(hoy, hoy))!.Single(c => c.SecUserID == yo);
@@ -247,7 +248,9 @@ public class TrabajosTests(ServidorApi servidor)
         var tarjeta = inicio.Clientes.Single(c => c.ClienteID == cli);
         Assert.Equal((actual, 100m, 2m), (tarjeta.PeriodoID!.Value, tarjeta.MetaHoras!.Value, tarjeta.Horas));
         Assert.Equal(periodos.Count(p => p.FechaFin < hoy), tarjeta.PendientesFacturar);
-        Assert.True(inicio.Kpis.MisAbiertos >= 1);
+        Assert.True(inicio.Kpis.MisAbiertos >= 2 && inicio.Kpis.NuevosSinTocar >= 1);
+        Assert.Equal("nuevo", inicio.Quietos.Single(q => q.CasoID == sinTocar).QuietoTexto);
+        Assert.DoesNotContain(inicio.Quietos, q => q.CasoID == id);
     }
 
     [Fact]
