@@ -61,6 +61,14 @@ public sealed class Almacen
     public static T Hallar<T>(IEnumerable<T> lista, Func<T, bool> condicion) =>
         lista.FirstOrDefault(condicion) ?? throw new KeyNotFoundException("No existe.");
 
+    /// <summary>Pone la fila nueva en el lugar de la guardada y devuelve la vieja.</summary>
+    public static T Reemplazar<T>(List<T> lista, Func<T, bool> condicion, T nueva)
+    {
+        var vieja = Hallar(lista, condicion);
+        lista[lista.IndexOf(vieja)] = nueva;
+        return vieja;
+    }
+
     public Periodo Periodo(int id) => Hallar(Periodos, p => p.PeriodoID == id);
     public CasoDetalle Caso(int id) => Hallar(Casos, c => c.CasoID == id);
 

@@ -109,9 +109,7 @@ app.MapPost("/api/clientes/{id:int}/sistemas", (int id, SistemaFila s) =>
 });
 app.MapPut("/api/sistemas/{id:int}", (int id, SistemaFila s) =>
 {
-    var viejo = Almacen.Hallar(db.Sistemas, x => x.SistemaID == id);
-    db.Sistemas[db.Sistemas.IndexOf(viejo)] = s;
-    (s.SistemaID, s.ClienteID) = (id, viejo.ClienteID);
+    (s.SistemaID, s.ClienteID) = (id, Almacen.Reemplazar(db.Sistemas, x => x.SistemaID == id, s).ClienteID);
 });
 
 app.MapGet("/api/clientes/{id:int}/contactos", (int id) => db.Contactos.Where(c => c.ClienteID == id).ToList());
@@ -123,9 +121,7 @@ app.MapPost("/api/clientes/{id:int}/contactos", (int id, ContactoFila c) =>
 });
 app.MapPut("/api/contactos/{id:int}", (int id, ContactoFila c) =>
 {
-    var viejo = Almacen.Hallar(db.Contactos, x => x.ContactoID == id);
-    db.Contactos[db.Contactos.IndexOf(viejo)] = c;
-    (c.ContactoID, c.ClienteID) = (id, viejo.ClienteID);
+    (c.ContactoID, c.ClienteID) = (id, Almacen.Reemplazar(db.Contactos, x => x.ContactoID == id, c).ClienteID);
 });
 
 app.MapGet("/api/clientes/{id:int}/contratos", (int id) => db.Contratos.Where(c => c.ClienteID == id).ToList());
@@ -137,9 +133,7 @@ app.MapPost("/api/clientes/{id:int}/contratos", (int id, ContratoFila c) =>
 });
 app.MapPut("/api/contratos/{id:int}", (int id, ContratoFila c) =>
 {
-    var viejo = Almacen.Hallar(db.Contratos, x => x.ContratoID == id);
-    db.Contratos[db.Contratos.IndexOf(viejo)] = c;
-    (c.ContratoID, c.ClienteID) = (id, viejo.ClienteID);
+    (c.ContratoID, c.ClienteID) = (id, Almacen.Reemplazar(db.Contratos, x => x.ContratoID == id, c).ClienteID);
 });
 
 // ================================================================ Casos

@@ -25,7 +25,15 @@ public sealed partial class TimerService : ObservableObject
 
     private TimeSpan Transcurrido => _acumulado + (_desde is { } d ? DateTime.Now - d : TimeSpan.Zero);
 
-    public string Reloj => $"{(int)Transcurrido.TotalHours:00}:{Transcurrido.Minutes:00}:{Transcurrido.Seconds:00}";
+    public string Reloj
+    {
+        get
+        {
+            // Una sola lectura del reloj: horas, minutos y segundos del mismo instante.
+            var t = Transcurrido;
+            return $"{(int)t.TotalHours:00}:{t.Minutes:00}:{t.Seconds:00}";
+        }
+    }
 
     /// <summary>En el mismo caso alterna correr/pausar; en otro caso empieza una sesión nueva.</summary>
     public void IniciarPausar(int casoId, string codigo, string asunto)
