@@ -37,10 +37,10 @@ public sealed class GridSortColumnsChangedEventArgs : EventArgs;
 
 public class SfDataGrid : ContentControl
 {
-    private readonly DataGrid _grilla = new() { AutoGenerateColumns = false, IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single };
+    private readonly DataGrid _grilla = new() { IsReadOnly = true, SelectionMode = DataGridSelectionMode.Single };
 
     public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(nameof(ItemsSource),
-        typeof(IEnumerable), typeof(SfDataGrid), new PropertyMetadata(null, (d, e) => ((SfDataGrid)d)._grilla.ItemsSource = (IEnumerable?)e.NewValue));
+        typeof(IEnumerable), typeof(SfDataGrid), new PropertyMetadata(null, (d, e) => ((SfDataGrid)d).CambiarOrigen((IEnumerable?)e.NewValue)));
 
     public SfDataGrid()
     {
@@ -67,10 +67,29 @@ public class SfDataGrid : ContentControl
         };
     }
 
+    // Como la grilla real, el orden se conserva al cambiar de origen (la de WPF lo borra).
+    private void CambiarOrigen(IEnumerable? origen)
+    {
+        var orden = SortColumnDescriptions.ToList();
+        _grilla.ItemsSource = origen;
+        foreach (var d in orden)
+        {
+            foreach (var c in _grilla.Columns.Where(c => c.SortMemberPath == d.ColumnName))
+                c.SortDirection = d.SortDirection;
+            _grilla.Items.SortDescriptions.Add(new SortDescription(d.ColumnName, d.SortDirection));
+        }
+    }
+
     public IEnumerable? ItemsSource
     {
         get => (IEnumerable?)GetValue(ItemsSourceProperty);
         set => SetValue(ItemsSourceProperty, value);
+    }
+
+    public bool AutoGenerateColumns
+    {
+        get => _grilla.AutoGenerateColumns;
+        set => _grilla.AutoGenerateColumns = value;
     }
 
     public object? SelectedItem => _grilla.SelectedItem;

@@ -7,15 +7,15 @@ namespace Lanbedex.Desktop.Services;
 
 public sealed partial class ColaOffline : ObservableObject
 {
+    private static readonly string Carpeta = App.CarpetaDatos;
+    private static readonly string RutaPendientes = Path.Combine(Carpeta, "cola-pendientes.json");
+    private static readonly string RutaRechazados = Path.Combine(Carpeta, "cola-rechazados.json");
+
     /// <summary>
     /// Single shared queue so every caller reads and writes the same pending list and the same
     /// files.
     /// </summary>
     public static ColaOffline Instancia { get; } = new();
-
-    private static readonly string Carpeta = App.CarpetaDatos;
-    private static readonly string RutaPendientes = Path.Combine(Carpeta, "cola-pendientes.json");
-    private static readonly string RutaRechazados = Path.Combine(Carpeta, "cola-rechazados.json");
 
     [ObservableProperty]
     private int cantidadPendientes;
