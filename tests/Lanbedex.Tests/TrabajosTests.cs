@@ -279,14 +279,16 @@ public class TrabajosTests(ServidorApi servidor)
     }
 
     [Fact]
-    public async Task Reporte_XlsxEsUnZip()
+    public async Task Reporte_XlsxYPptx()
     {
         var api = await servidor.GerenteAsync();
         var (cli, sis, periodos) = await ClienteListoAsync(api, "REP");
-        await NuevoCasoAsync(api, cli, sis, periodos[0].PeriodoID);
+        var caso = await api.CasoAsync(await NuevoCasoAsync(api, cli, sis, periodos[0].PeriodoID));
 
         var bytes = await api.ReporteXlsxAsync(periodos[0].PeriodoID);
         Assert.Equal("PK"u8.ToArray(), bytes[..2]);
-        await Assert.ThrowsAsync<ReglaDeNegocioException>(() => api.ReporteAsync(periodos[0].PeriodoID, "pptx"));
+        using var pptx = new System.IO.Compression.ZipArchive(new MemoryStream(await api.ReporteAsync(periodos[0].PeriodoID, "pptx")));
+        using var diapositiva = new StreamReader(pptx.GetEntry("ppt/slides/slide1.xml")!.Open());
+        Assert.Contains(caso!.Codigo, diapositiva.ReadToEnd());
     }
 }
