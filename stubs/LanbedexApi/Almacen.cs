@@ -224,12 +224,14 @@ public sealed class Almacen
         if (p.Estado != EstadoPeriodo.Abierto) throw new ReglaException("Solo se consolida un periodo abierto.");
         var siguiente = Periodos.Where(x => x.ClienteID == p.ClienteID && x.FechaInicio > p.FechaFin)
             .OrderBy(x => x.FechaInicio).FirstOrDefault();
-        if (siguiente is not null)
-            foreach (var caso in Casos.Where(c => c.PeriodoID == periodoId && c.Estado != Estados.Cerrado))
-            {
-                caso.PeriodoID = siguiente.PeriodoID;
-                Arrastres[caso.CasoID] = Arrastres.GetValueOrDefault(caso.CasoID) + 1;
-            }
+        var abiertos = Casos.Where(c => c.PeriodoID == periodoId && c.Estado != Estados.Cerrado).ToList();
+        if (siguiente is null && abiertos.Count > 0)
+            throw new ReglaException("Hay casos abiertos y no existe el periodo siguiente: genera primero los periodos siguientes.");
+        foreach (var caso in abiertos)
+        {
+            caso.PeriodoID = siguiente!.PeriodoID;
+            Arrastres[caso.CasoID] = Arrastres.GetValueOrDefault(caso.CasoID) + 1;
+        }
         p.Estado = EstadoPeriodo.Consolidado;
     }
 

@@ -283,6 +283,7 @@ app.MapPost("/api/periodos/{id:int}/cierres/{usuario:int}", (int id, int usuario
     if (db.Cierres.Any(c => c.PeriodoID == id && c.SecUserID == usuario))
         throw new ReglaException("Esa parte del periodo ya está cerrada.");
     var yo = Yo(ctx).Fila;
+    if (usuario != yo.SecUserID) Gerente(ctx, "cerrar la parte de otro");
     db.Cierres.Add(new Cierre
     {
         CierrePeriodoID = db.NuevoId(), PeriodoID = id, SecUserID = usuario, CerradoPorID = yo.SecUserID,
@@ -334,7 +335,7 @@ app.MapGet("/api/periodos/{id:int}/horas-gestion", (int id) =>
 app.MapPost("/api/periodos/{id:int}/horas-gestion", (int id, Dictionary<string, string> datos, HttpContext ctx) =>
 {
     var yo = Gerente(ctx, "cargar horas de gestión").Fila;
-    db.Periodo(id);
+    db.NoFacturado(id);
     var caso = db.Caso(int.Parse(datos["casoId"]));
     db.Gestiones.Add(new Gestion
     {
@@ -351,7 +352,9 @@ app.MapPost("/api/periodos/{id:int}/horas-gestion", (int id, Dictionary<string, 
 app.MapDelete("/api/horas-gestion/{id:int}", (int id, HttpContext ctx) =>
 {
     Gerente(ctx, "quitar horas de gestión");
-    db.Gestiones.Remove(Almacen.Hallar(db.Gestiones, g => g.Fila.HorasGestionID == id));
+    var gestion = Almacen.Hallar(db.Gestiones, g => g.Fila.HorasGestionID == id);
+    db.NoFacturado(gestion.PeriodoID);
+    db.Gestiones.Remove(gestion);
 });
 
 // ================================================================ Equipo e Inicio
@@ -491,8 +494,9 @@ app.MapGet("/api/periodos/{id:int}/reporte.{ext}", (int id, string ext) =>
     return ext switch
     {
         "xlsx" => Results.File(Reportes.Xlsx(filas), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"),
+        "pptx" => Results.File(Reportes.Pptx(filas), "application/vnd.openxmlformats-officedocument.presentationml.presentation"),
         "pdf" => Results.File(Reportes.Pdf(filas), "application/pdf"),
-        _ => throw new ReglaException($"Este servidor no genera reportes .{ext}: usa xlsx o pdf."),
+        _ => throw new ReglaException($"Este servidor no genera reportes .{ext}: usa xlsx, pptx o pdf."),
     };
 });
 
