@@ -25,6 +25,9 @@ public static class Reportes
     private static object[] Celdas(ReporteFilaCaso f) =>
         [f.Codigo, f.Sistema, f.Tipo, f.Asunto, f.Descripcion ?? "", f.Comentario ?? "", f.HorasAnalista, f.HorasGestion, f.Estado];
 
+    /// <summary>Una fila (o los títulos) como una línea de texto, la misma en el pdf y en el pptx.</summary>
+    private static string Linea(IEnumerable<object> celdas) => string.Join(" · ", celdas);
+
     public static byte[] Xlsx(List<ReporteFilaCaso> filas)
     {
         using var libro = new XLWorkbook();
@@ -47,7 +50,7 @@ public static class Reportes
         var fuente = new XFont("DejaVu Sans", 8);
         XGraphics? g = null;
         double y = 0;
-        foreach (var linea in filas.Select(f => string.Join(" · ", Celdas(f))).Prepend(string.Join(" · ", Titulos)))
+        foreach (var linea in filas.Select(f => Linea(Celdas(f))).Prepend(Linea(Titulos)))
         {
             if (g is null || y > 800)
             {
@@ -86,18 +89,18 @@ public static class Reportes
             var diseno = patron.AddNewPart<SlideLayoutPart>("rId1");
             diseno.AddPart(patron, "rId1");
 
-            string Relleno(string nombre) => $"<a:{nombre}>" + string.Concat(Enumerable.Repeat(
-                nombre == "lnStyleLst" ? "<a:ln w=\"9525\"><a:solidFill><a:schemeClr val=\"phClr\"/></a:solidFill></a:ln>"
-                : nombre == "effectStyleLst" ? "<a:effectStyle><a:effectLst/></a:effectStyle>"
-                : "<a:solidFill><a:schemeClr val=\"phClr\"/></a:solidFill>", 3)) + $"</a:{nombre}>";
+            // Cada lista de estilos del tema lleva tres entradas (sutil, moderada, intensa); aquí son iguales.
+            string Tres(string nombre, string estilo) => $"<a:{nombre}>{string.Concat(Enumerable.Repeat(estilo, 3))}</a:{nombre}>";
+            const string relleno = "<a:solidFill><a:schemeClr val=\"phClr\"/></a:solidFill>";
             string[] colores = ["dk1:000000", "lt1:FFFFFF", "dk2:1F2937", "lt2:F3F4F6", "accent1:2563EB", "accent2:16A34A",
                 "accent3:D97706", "accent4:DC2626", "accent5:7C3AED", "accent6:0891B2", "hlink:2563EB", "folHlink:7C3AED"];
             const string fuente = "<a:latin typeface=\"Calibri\"/><a:ea typeface=\"\"/><a:cs typeface=\"\"/>";
             Escribir(tema, $"<a:theme {Ns} name=\"Lanbedex\"><a:themeElements><a:clrScheme name=\"Lanbedex\">" +
                 string.Concat(colores.Select(c => c.Split(':')).Select(c => $"<a:{c[0]}><a:srgbClr val=\"{c[1]}\"/></a:{c[0]}>")) +
                 $"</a:clrScheme><a:fontScheme name=\"Lanbedex\"><a:majorFont>{fuente}</a:majorFont><a:minorFont>{fuente}</a:minorFont></a:fontScheme>" +
-                "<a:fmtScheme name=\"Lanbedex\">" + Relleno("fillStyleLst") + Relleno("lnStyleLst") + Relleno("effectStyleLst") +
-                Relleno("bgFillStyleLst") + "</a:fmtScheme></a:themeElements></a:theme>");
+                "<a:fmtScheme name=\"Lanbedex\">" + Tres("fillStyleLst", relleno) + Tres("lnStyleLst", $"<a:ln w=\"9525\">{relleno}</a:ln>") +
+                Tres("effectStyleLst", "<a:effectStyle><a:effectLst/></a:effectStyle>") + Tres("bgFillStyleLst", relleno) +
+                "</a:fmtScheme></a:themeElements></a:theme>");
             Escribir(patron, $"<p:sldMaster {Ns}><p:cSld><p:spTree>{Grupo}</p:spTree></p:cSld>" +
                 "<p:clrMap bg1=\"lt1\" tx1=\"dk1\" bg2=\"lt2\" tx2=\"dk2\" accent1=\"accent1\" accent2=\"accent2\" accent3=\"accent3\" " +
                 "accent4=\"accent4\" accent5=\"accent5\" accent6=\"accent6\" hlink=\"hlink\" folHlink=\"folHlink\"/>" +
@@ -109,7 +112,7 @@ public static class Reportes
             string Parrafo(string texto, bool negrita = false) =>
                 $"<a:p><a:r><a:rPr lang=\"es-ES\" sz=\"1000\" b=\"{(negrita ? 1 : 0)}\"/><a:t>{SecurityElement.Escape(texto)}</a:t></a:r></a:p>";
             var ids = new List<string>();
-            var grupos = filas.Select(f => string.Join(" · ", Celdas(f))).Chunk(FilasPorDiapositiva).DefaultIfEmpty([]);
+            var grupos = filas.Select(f => Linea(Celdas(f))).Chunk(FilasPorDiapositiva).DefaultIfEmpty([]);
             foreach (var grupo in grupos)
             {
                 var id = $"rId{ids.Count + 10}";
@@ -118,7 +121,7 @@ public static class Reportes
                 Escribir(diapositiva, $"<p:sld {Ns}><p:cSld><p:spTree>{Grupo}<p:sp><p:nvSpPr><p:cNvPr id=\"2\" name=\"Reporte\"/>" +
                     "<p:cNvSpPr txBox=\"1\"/><p:nvPr/></p:nvSpPr><p:spPr><a:xfrm><a:off x=\"457200\" y=\"457200\"/>" +
                     "<a:ext cx=\"11277600\" cy=\"5943600\"/></a:xfrm><a:prstGeom prst=\"rect\"><a:avLst/></a:prstGeom></p:spPr>" +
-                    "<p:txBody><a:bodyPr wrap=\"square\"/><a:lstStyle/>" + Parrafo(string.Join(" · ", Titulos), true) +
+                    "<p:txBody><a:bodyPr wrap=\"square\"/><a:lstStyle/>" + Parrafo(Linea(Titulos), true) +
                     string.Concat(grupo.Select(l => Parrafo(l))) + "</p:txBody></p:sp></p:spTree></p:cSld>" +
                     "<p:clrMapOvr><a:masterClrMapping/></p:clrMapOvr></p:sld>");
                 ids.Add(id);
