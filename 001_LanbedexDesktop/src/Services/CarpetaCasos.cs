@@ -55,6 +55,16 @@ public static class CarpetaCasos
         _ => n.ToString()
     };
 
+    /// <summary>El nombre tal cual si no está en la carpeta; si ya está, "nombre (2).ext", "(3)"…
+    /// para no pisar la evidencia que ya se guardó.</summary>
+    public static string NombreLibre(string carpeta, string nombre)
+    {
+        var libre = nombre;
+        for (var i = 2; File.Exists(Path.Combine(carpeta, libre)); i++)
+            libre = $"{Path.GetFileNameWithoutExtension(nombre)} ({i}){Path.GetExtension(nombre)}";
+        return libre;
+    }
+
     /// <summary>Quita los caracteres no válidos en nombres de archivo, recorta los espacios
     /// de los extremos y limita el resultado a 120 caracteres.</summary>
     public static string Sanear(string texto)

@@ -20,15 +20,20 @@ public sealed partial class CasoViewModel : ObservableObject
         _casoId = casoId;
         // El cronómetro vive mientras viva la app, no la vista: si nos vamos a otra parte y
         // volvemos a este caso, el reloj sigue corriendo.
-        Cronometro.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName is "Reloj" or "Corriendo")
-            {
-                OnPropertyChanged(nameof(Reloj));
-                OnPropertyChanged(nameof(BotonCronometro));
-            }
-        };
+        Cronometro.PropertyChanged += Cronometro_Cambio;
     }
+
+    private void Cronometro_Cambio(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is "Reloj" or "Corriendo")
+        {
+            OnPropertyChanged(nameof(Reloj));
+            OnPropertyChanged(nameof(BotonCronometro));
+        }
+    }
+
+    /// <summary>Al cerrar la ventana del caso se suelta el cronómetro, que vive más que ella.</summary>
+    public void Soltar() => Cronometro.PropertyChanged -= Cronometro_Cambio;
 
     public TimerService Cronometro => TimerService.Instancia;
 
@@ -178,20 +183,24 @@ public sealed partial class CasoViewModel : ObservableObject
         if (HorasActividad <= 0)
             throw new ReglaDeNegocioException("Las horas deben ser mayores a cero.");
 
+        // La sesión del cronómetro solo vale si es de este caso. Al editar, la actividad conserva
+        // sus horas de inicio y fin y su bandera.
+        var sesion = Cronometro.CasoId == _casoId ? Cronometro.HoraInicioSesion : null;
+        var editada = Actividades.FirstOrDefault(a => a.ActividadID == ActividadEnEdicion);
         var body = new RegistrarActividadRequest
         {
             CasoID = _casoId,
             Fecha = FechaActividad,
             // Vienen del cronómetro si hubo sesión. La hora se redondea al minuto: la precisión
             // de segundos no aporta nada a un reporte.
-            HoraInicio = Cronometro.HoraInicioSesion?.TimeOfDay is { } inicio
-                ? new TimeSpan(inicio.Hours, inicio.Minutes, 0) : null,
-            HoraFin = new TimeSpan(DateTime.Now.Hour, DateTime.Now.Minute, 0),
+            HoraInicio = editada is not null ? editada.HoraInicio
+                : sesion?.TimeOfDay is { } inicio ? new TimeSpan(inicio.Hours, inicio.Minutes, 0) : null,
+            HoraFin = editada is not null ? editada.HoraFin : new TimeSpan(DateTime.Now.Hour, DateTime.Now.Minute, 0),
             Horas = HorasActividad,
             TipoActividad = TipoActividad,
             Descripcion = DescripcionActividad.Trim(),
             // La bandera se calcula donde el reloj está a la mano; el reporte solo la lee.
-            FueraHorario = Cronometro.HoraInicioSesion?.Hour is { } hora && (hora < 7 || hora >= 20),
+            FueraHorario = editada?.FueraHorario ?? (sesion?.Hour is { } hora && (hora < 7 || hora >= 20)),
             Participantes = EsReunion ? Participantes : null,
             Acuerdos = EsReunion ? Acuerdos : null
         };

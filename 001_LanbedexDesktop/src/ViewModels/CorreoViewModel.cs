@@ -278,8 +278,8 @@ public sealed partial class CorreoViewModel : ObservableObject
 
         // The name is the message's local date as yyyyMMdd, an underscore, the sanitized subject
         // (or "correo") and .eml. Messages from the same day with the same subject produce the
-        // same name.
-        var nombreEml = $"{mensaje.FechaLocal:yyyyMMdd}_{CarpetaCasos.Sanear(mensaje.Subject ?? "correo")}.eml";
+        // same name, so a later one gets a numbered name instead of overwriting the earlier.
+        var nombreEml = CarpetaCasos.NombreLibre(carpeta, $"{mensaje.FechaLocal:yyyyMMdd}_{CarpetaCasos.Sanear(mensaje.Subject ?? "correo")}.eml");
         await GraphService.Instancia.GuardarEmlAsync(mensaje.Id, Path.Combine(carpeta, nombreEml));
         // The stored path is relative to the case's CarpetaRuta, not the absolute path the file
         // was written to.
@@ -291,7 +291,7 @@ public sealed partial class CorreoViewModel : ObservableObject
             {
                 // Inline attachments are part of the body and are already inside the .eml.
                 if (adjunto.IsInline) continue;
-                var nombre = CarpetaCasos.Sanear(adjunto.Name);
+                var nombre = CarpetaCasos.NombreLibre(carpeta, CarpetaCasos.Sanear(adjunto.Name));
                 await GraphService.Instancia.DescargarAdjuntoAsync(mensaje.Id, adjunto.Id, Path.Combine(carpeta, nombre));
                 await RegistrarArchivoSiNuevoAsync(casoId, caso.CarpetaRuta, nombre);
             }

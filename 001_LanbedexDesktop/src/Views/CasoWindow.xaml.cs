@@ -36,6 +36,7 @@ public partial class CasoWindow : Window
                 new ActividadWindow(_vm) { Owner = this }.ShowDialog();
         };
         DataContext = _vm;
+        Closed += (_, _) => _vm.Soltar();
 
         Loaded += async (_, _) =>
         {

@@ -141,14 +141,16 @@ public partial class CatalogoView : UserControl
     /// al modo "Nuevo".</summary>
     private async Task CargarDetalleAsync()
     {
-        if (_cliente is null) return;
+        if (_cliente is not { } cliente) return;
 
-        var sistemas = await App.Api.SistemasAsync(_cliente.ClienteID);
-        var contactos = await App.Api.ContactosAsync(_cliente.ClienteID);
-        var contratos = await App.Api.ContratosAsync(_cliente.ClienteID);
+        var sistemas = await App.Api.SistemasAsync(cliente.ClienteID);
+        var contactos = await App.Api.ContactosAsync(cliente.ClienteID);
+        var contratos = await App.Api.ContratosAsync(cliente.ClienteID);
         // Only the current calendar year's periods are loaded. This holds whatever year is typed
         // in PerAnio, so periods generated for another year do not appear in the grid.
-        var periodos = await App.Api.PeriodosAsync(_cliente.ClienteID, DateTime.Today.Year);
+        var periodos = await App.Api.PeriodosAsync(cliente.ClienteID, DateTime.Today.Year);
+        // Si mientras cargaba se eligió otro cliente (o uno nuevo), esta ficha ya no es la suya.
+        if (_cliente != cliente) return;
 
         GrillaSistemas.ItemsSource = sistemas;
         GrillaContactos.ItemsSource = contactos;
@@ -342,15 +344,15 @@ public partial class CatalogoView : UserControl
     // ---- Periodos ----
     private async void GenerarPeriodos_Click(object sender, RoutedEventArgs e)
     {
-        if (_cliente is null) return;
+        if (_cliente is not { } cliente) return;
         // Only years from 2020 to 2100 inclusive are accepted.
         if (!int.TryParse(PerAnio.Text, out var anio) || anio < 2020 || anio > 2100)
         {
             Dialogo.Advertir("Escribe un año válido.", "Un momento");
             return;
         }
-        await App.Api.GenerarPeriodosAsync(_cliente.ClienteID, anio);
-        Dialogo.Informar($"Periodos {anio} de {_cliente.Codigo} listos (los existentes se respetaron).", "Periodos generados");
+        await App.Api.GenerarPeriodosAsync(cliente.ClienteID, anio);
+        Dialogo.Informar($"Periodos {anio} de {cliente.Codigo} listos (los existentes se respetaron).", "Periodos generados");
         // The reload shows only the current year, so periods generated for another year are not
         // listed afterwards.
         await CargarDetalleAsync();
@@ -375,15 +377,15 @@ public partial class CatalogoView : UserControl
 
     private async void GuardarPlantilla_Click(object sender, RoutedEventArgs e)
     {
-        if (_cliente is null) return;
+        if (_cliente is not { } cliente) return;
         var plantilla = CajaPlantilla.Text.Trim();
-        await App.Api.GuardarPlantillaAsync(_cliente.ClienteID, plantilla);
+        await App.Api.GuardarPlantillaAsync(cliente.ClienteID, plantilla);
         // Updating the cached row keeps the header chip in step. It also means a later "Guardar
         // cliente" sends the new template back instead of the old one.
-        _cliente.PlantillaCodigo = plantilla;
+        cliente.PlantillaCodigo = plantilla;
         ChipPlantilla.Text = plantilla;
         Dialogo.Informar(
-            $"Plantilla guardada para {_cliente.Codigo}. Los casos nuevos saldrán como {TextoPrevia.Text}; " +
+            $"Plantilla guardada para {cliente.Codigo}. Los casos nuevos saldrán como {TextoPrevia.Text}; " +
             "los códigos ya emitidos no cambian.", "Plantilla guardada");
     }
 

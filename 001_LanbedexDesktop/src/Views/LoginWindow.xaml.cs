@@ -68,8 +68,8 @@ public partial class LoginWindow : Window
     private void CajaClave_KeyDown(object sender, KeyEventArgs e)
     {
         // The Enter key goes through the same path as the button, including its disable and
-        // restore.
-        if (e.Key == Key.Enter) Entrar_Click(sender, e);
+        // restore; while a login is pending the disabled button also stops the key.
+        if (e.Key == Key.Enter && BotonEntrar.IsEnabled) Entrar_Click(sender, e);
     }
 
     private async void Entrar_Click(object sender, RoutedEventArgs e)
