@@ -139,7 +139,7 @@ public sealed class ApiClient
         public string Codigo { get; set; } = "";
     }
 
-    // ===== Clientes y Sistemas: alta/edición (Fase 6) =====
+    // ===== Clientes y Sistemas: alta/edición =====
 
     public async Task<int> CrearClienteAsync(ClienteFila c)
     {
@@ -219,7 +219,7 @@ public sealed class ApiClient
 
     private sealed class IdCliente { public int ClienteID { get; set; } }
 
-    // ===== Archivos del caso (Fase 7 — Módulo 7) =====
+    // ===== Archivos del caso =====
 
     public Task<List<ArchivoFila>?> ArchivosAsync(int casoId) =>
         GetAsync<List<ArchivoFila>>($"/api/casos/{casoId}/archivos");
@@ -260,7 +260,7 @@ public sealed class ApiClient
         await LanzarSiFallo(resp);
     }
 
-    // ===== Actividades (Fase 7 — Módulo 10) =====
+    // ===== Actividades =====
 
     public async Task VincularCorreoAsync(int casoId, RegistrarCorreoRequest req)
     {
@@ -372,7 +372,7 @@ public sealed class ApiClient
         await LanzarSiFallo(resp);
     }
 
-    // ===== Búsqueda de casos (Fase 7b) =====
+    // ===== Búsqueda de casos =====
 
     public Task<List<BusquedaFila>?> BuscarAsync(string texto, int? clienteId = null, bool visibles = false)
     {
@@ -384,7 +384,7 @@ public sealed class ApiClient
         return GetAsync<List<BusquedaFila>>(q);
     }
 
-    // ===== Control de Horas (Fase 7b) =====
+    // ===== Control de Horas =====
 
     public Task<List<CargaEquipoFila>?> CargaEquipoAsync(DateTime desde, DateTime hasta) =>
         GetAsync<List<CargaEquipoFila>>($"/api/equipo/carga?desde={desde:yyyy-MM-dd}&hasta={hasta:yyyy-MM-dd}");
@@ -395,10 +395,10 @@ public sealed class ApiClient
     public Task<List<HorasDiaFila>?> MisHorasAsync(DateTime desde, DateTime hasta) =>
         GetAsync<List<HorasDiaFila>>($"/api/mis-horas?desde={desde:yyyy-MM-dd}&hasta={hasta:yyyy-MM-dd}");
 
-    // ===== Inicio — presupuesto vs consumo (Fase 8) =====
+    // ===== Inicio — presupuesto vs consumo =====
     public Task<InicioResumen?> InicioAsync() => GetAsync<InicioResumen>("/api/inicio");
 
-    // =====  Usuarios / Asignación de clientes (Fase 8) =====
+    // ===== Usuarios / Asignación de clientes =====
     public Task<List<UsuarioFila>?> UsuariosAsync() => GetAsync<List<UsuarioFila>>("/api/usuarios");
 
     public async Task CrearUsuarioAsync(CrearUsuarioRequest req)
@@ -435,7 +435,7 @@ public sealed class ApiClient
         await LanzarSiFallo(resp);
     }
 
-    // ===== Reportes (Fase 8) =====
+    // ===== Reportes =====
 
     /// <summary>Descarga un reporte en la extensión indicada: xlsx, pptx o pdf.</summary>
     public async Task<byte[]> ReporteAsync(int periodoId, string ext)
