@@ -47,7 +47,7 @@ public sealed class ColorHexConverter : System.Windows.Data.IValueConverter {
         // With parameter "suave" the same colour is drawn at alpha 34 of 255 (about 13%) as a
         // faint tint.
         return (string?)p == "suave"
-            ? (object)new SolidColorBrush(Color.FromArgb(34, color.R, color.G, color.B))
+            ? new SolidColorBrush(Color.FromArgb(34, color.R, color.G, color.B))
             : new SolidColorBrush(color);
     }
     public object ConvertBack(object value, System.Type t, object p, System.Globalization.CultureInfo c) => throw new System.NotSupportedException();
@@ -71,7 +71,7 @@ public sealed class HorasFlexibleConverter : System.Windows.Data.IValueConverter
     /// mark.
     /// </summary>
     public object Convert(object value, System.Type t, object p, System.Globalization.CultureInfo c)
-        => ((value as decimal? ?? System.Convert.ToDecimal(value))).ToString("0.00",
+        => (value as decimal? ?? System.Convert.ToDecimal(value)).ToString("0.00",
             System.Globalization.CultureInfo.CurrentCulture);
     /// <summary>
     /// Spaces are dropped and commas become dots before an invariant parse. "1,25" and "1 25,5"
@@ -113,12 +113,12 @@ public sealed class EstadoPeriodoTextoConverter : System.Windows.Data.IValueConv
     /// 2 is consolidated and 3 is billed. Everything else, including unknown values, reads as open.
     /// </summary>
     public object Convert(object value, System.Type t, object p, System.Globalization.CultureInfo c)
-        => System.Convert.ToInt32(value) switch { 2 => "consolidado", 3 => "facturado", _ => "abierto" };
+        => System.Convert.ToInt32(value) switch { (int)EstadoPeriodo.Consolidado => "consolidado", (int)EstadoPeriodo.Facturado => "facturado", _ => "abierto" };
     public object ConvertBack(object v, System.Type t, object p, System.Globalization.CultureInfo c) => throw new System.NotSupportedException();
 }
 public sealed class EstadoPeriodoFondoConverter : System.Windows.Data.IValueConverter {
     public object Convert(object value, System.Type t, object p, System.Globalization.CultureInfo c)
-        => System.Convert.ToInt32(value) switch { 2 => new SolidColorBrush(Color.FromRgb(255, 236, 174)), 3 => new SolidColorBrush(Color.FromRgb(222, 247, 234)), _ => new SolidColorBrush(Color.FromRgb(210, 236, 255)) };
+        => System.Convert.ToInt32(value) switch { (int)EstadoPeriodo.Consolidado => new SolidColorBrush(Color.FromRgb(255, 236, 174)), (int)EstadoPeriodo.Facturado => new SolidColorBrush(Color.FromRgb(222, 247, 234)), _ => new SolidColorBrush(Color.FromRgb(210, 236, 255)) };
     public object ConvertBack(object v, System.Type t, object p, System.Globalization.CultureInfo c) => throw new System.NotSupportedException();
 }
 

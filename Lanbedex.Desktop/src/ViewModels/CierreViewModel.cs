@@ -83,16 +83,12 @@ public sealed partial class CierreViewModel(ClienteFila cliente, PeriodoFila per
         Cargando = true;
         try
         {
-            var c = await App.Api.CierresAsync(Periodo.PeriodoID);
             // Each collection is replaced, not mutated, so the generated setter notifies the
             // bindings of the new instance.
-            Cierres = new ObservableCollection<CierreFila>(c);
-            var cb = await App.Api.CambiosAsync(Periodo.PeriodoID);
-            Cambios = new ObservableCollection<CambioPostCierreFila>(cb);
-            var hg = await App.Api.HorasGestionAsync(Periodo.PeriodoID);
-            HorasGestion = new ObservableCollection<HorasGestionFila>(hg);
-            var cs = await App.Api.CasosAsync(Periodo.PeriodoID);
-            CasosDelPeriodo = new ObservableCollection<CasoFila>(cs);
+            Cierres = new ObservableCollection<CierreFila>(await App.Api.CierresAsync(Periodo.PeriodoID));
+            Cambios = new ObservableCollection<CambioPostCierreFila>(await App.Api.CambiosAsync(Periodo.PeriodoID));
+            HorasGestion = new ObservableCollection<HorasGestionFila>(await App.Api.HorasGestionAsync(Periodo.PeriodoID));
+            CasosDelPeriodo = new ObservableCollection<CasoFila>(await App.Api.CasosAsync(Periodo.PeriodoID));
             // El periodo puede haber cambiado de estado al cerrar o al consolidar:
             // se vuelve a leer para que los botones y el banner reflejen la realidad.
             var p = (await App.Api.PeriodosAsync(Cliente.ClienteID, Periodo.Anio)).FirstOrDefault(p => p.PeriodoID == Periodo.PeriodoID);
@@ -200,7 +196,7 @@ public sealed partial class CierreViewModel(ClienteFila cliente, PeriodoFila per
     {
         // The count comes from the last loaded list, so it can lag behind the server if someone
         // else changed cases since the last reload.
-        var siguen = CasosDelPeriodo.Count(c => c.Estado != (byte)Estados.Cerrado);
+        var siguen = CasosDelPeriodo.Count(c => c.Estado != Estados.Cerrado);
         var pregunta =
             $"Consolidar el periodo:\n\n" +
             $"· {siguen} casos NO cerrados pasarán automáticamente al periodo siguiente\n" +

@@ -79,7 +79,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 var maxDias = de.Max(f => f.DiasVencido);
                 lineas.Add(new(grupo.Key.ClienteID, grupo.Key.Cliente,
-                    $"{"P"}{de.First().Numero}–P{de.Last().Numero} vencidos (el más viejo hace {maxDias} días)",
+                    $"P{de.First().Numero}–P{de.Last().Numero} vencidos (el más viejo hace {maxDias} días)",
                     $"{de.Sum(f => f.Horas):0.00} hrs", de.Any(f => f.Estado == (byte)Lanbedex.Contracts.EstadoPeriodo.Abierto)));
             }
             else

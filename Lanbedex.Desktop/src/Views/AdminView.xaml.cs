@@ -20,10 +20,10 @@ public partial class AdminView : UserControl
     public AdminView()
     {
         InitializeComponent();
-        // Only role 1 sees the new-user button; the row handlers check the role again on each
+        // Only the manager sees the new-user button; the row handlers check the role again on each
         // click.
         BotonNuevoUsuario.Visibility =
-            App.Api.Usuario?.Rol == 1 ? Visibility.Visible : Visibility.Collapsed;
+            App.Api.Usuario?.Rol == (byte)RolUsuario.Gerente ? Visibility.Visible : Visibility.Collapsed;
     }
 
     public async Task CargarAsync()
@@ -56,7 +56,7 @@ public partial class AdminView : UserControl
     /// <summary>El botón de la fila abre la ficha del usuario.</summary>
     private async void EditarUsuario_Click(object sender, RoutedEventArgs e)
     {
-        if (App.Api.Usuario?.Rol != 1)
+        if (App.Api.Usuario?.Rol != (byte)RolUsuario.Gerente)
         {
             Dialogo.Informar("Solo el gerente edita usuarios.", "Listo");
             return;
@@ -77,7 +77,7 @@ public partial class AdminView : UserControl
     private async void EditarUsuario_DobleClick(object sender, MouseButtonEventArgs e)
     {
         // Double-click checks the role without a message, since it can fire anywhere on the list.
-        if (App.Api.Usuario?.Rol != 1 ||
+        if (App.Api.Usuario?.Rol != (byte)RolUsuario.Gerente ||
             GrillaUsuarios.SelectedItem is not VistaUsuario fila)
         {
             return;
@@ -92,7 +92,7 @@ public partial class AdminView : UserControl
 
     private async void Asignaciones_Click(object sender, RoutedEventArgs e)
     {
-        if (App.Api.Usuario?.Rol != 1)
+        if (App.Api.Usuario?.Rol != (byte)RolUsuario.Gerente)
         {
             Dialogo.Informar("Solo el gerente administra asignaciones.", "Listo");
             return;
@@ -169,20 +169,20 @@ public sealed class VistaUsuario
             ? Usuario.Login : Usuario.Login + " · " + Usuario.Correo;
     public byte Status => Usuario.Status;
 
-    public string RolTexto => Usuario.Rol == 1 ? "Gerente" : "Analista";
+    public string RolTexto => Usuario.Rol == (byte)RolUsuario.Gerente ? "Gerente" : "Analista";
 
     /// <summary>
     /// Each access builds a new brush; the binding reads it once per row.
     /// </summary>
-    public Brush ColorRol => Usuario.Rol == 1
+    public Brush ColorRol => Usuario.Rol == (byte)RolUsuario.Gerente
         ? new SolidColorBrush(Color.FromRgb(217, 20, 121))
         : new SolidColorBrush(Color.FromRgb(15, 183, 228));
 
-    public Brush RolFondo => Usuario.Rol == 1
+    public Brush RolFondo => Usuario.Rol == (byte)RolUsuario.Gerente
         ? new SolidColorBrush(Color.FromRgb(253, 231, 241))
         : new SolidColorBrush(Color.FromRgb(223, 246, 253));
 
-    public Brush RolTinta => Usuario.Rol == 1
+    public Brush RolTinta => Usuario.Rol == (byte)RolUsuario.Gerente
         ? new SolidColorBrush(Color.FromRgb(217, 20, 121))
         : new SolidColorBrush(Color.FromRgb(11, 127, 163));
 }

@@ -33,7 +33,7 @@ public partial class UsuarioWindow : Window
 
             // Rol is stored as 1 or 2 and shown in combo order: index 0 is Administrador (1),
             // index 1 is Mesero (2). Any Rol other than 1 shows as Mesero.
-            Rol.SelectedIndex = usuario.Rol == 1 ? 0 : 1;
+            Rol.SelectedIndex = usuario.Rol == (byte)RolUsuario.Gerente ? 0 : 1;
             Correo.Text = usuario.Correo ?? "";
             // Status 1 shows as Activo; any other value shows as Deshabilitado, and saving then
             // writes 0.
