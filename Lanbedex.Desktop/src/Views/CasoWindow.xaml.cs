@@ -40,10 +40,10 @@ public partial class CasoWindow : Window
 
         Loaded += async (_, _) =>
         {
-            // Detaining waits for the load so the command acts on the loaded case.
+            // Stopping the timer waits for the load so the command acts on the loaded case.
             await _vm.CargarAsync();
             Title = $"{_vm.Caso?.Codigo} — {_vm.Caso?.Asunto}";
-            // Si así se pidió, el caso se detiene al abrirlo.
+            // Si así se pidió, el cronómetro se detiene al abrirlo.
             if (detenerAlAbrir)
                 _vm.DetenerCommand.Execute(null);
         };
