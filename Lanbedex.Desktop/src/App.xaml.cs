@@ -65,6 +65,6 @@ public partial class App : Application {
         new LoginWindow().Show();
 
         // Revisa si hay versión nueva
-        _ = Lanbedex.Desktop.Services.Actualizador.RevisarAsync(config["ActualizacionesUrl"]);
+        _ = Actualizador.RevisarAsync(config["ActualizacionesUrl"]);
     }
 }
