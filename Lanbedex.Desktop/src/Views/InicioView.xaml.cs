@@ -12,7 +12,8 @@ public partial class InicioView : UserControl
     public InicioView()
     {
         InitializeComponent();
-        // Only the manager role gets the manager panel; any other role, or no user, gets the analyst panel.
+        // Only the manager role gets the manager panel; any other role, or no user, gets the analyst
+        // panel.
         bool gerente = App.Api.Usuario?.Rol == (byte)RolUsuario.Gerente;
         PanelGerente.Visibility = gerente ? Visibility.Visible : Visibility.Collapsed;
         PanelAnalista.Visibility = gerente ? Visibility.Collapsed : Visibility.Visible;
